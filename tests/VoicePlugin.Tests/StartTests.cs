@@ -1,0 +1,22 @@
+using System.Linq;
+using Curse.Radium.Overlay.GameCommands;
+using Curse.Radium.Overlay.Hooking;
+using Curse.Radium.Voice.Audio;
+using Xunit;
+
+namespace VoicePlugin.Tests
+{
+	public class StartTests : HostTest
+	{
+		[Fact]
+		public void Start_RegistersTheLinkProtocolAndBothLinkCommands()
+		{
+			CurseClient.Plugins.NorsaRex.VoicePlugin plugin = Start(keepRecords: true);
+
+			Assert.True(plugin.IsInitialized);
+			Assert.True(plugin.IsLoaded);
+			Assert.Equal(new[] { "230" }, Protocols);
+			Assert.Equal(new[] { "316", "330" }, Commands);
+		}
+	}
+}
