@@ -23,7 +23,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace VoicePlugin.Tests
+namespace VoicePluginTests
 {
 	public abstract class HostTest
 	{
@@ -56,9 +56,9 @@ namespace VoicePlugin.Tests
 		protected string[] Warnings => Logs.Where(l => l.Level == "Warn").Select(l => l.Message).ToArray();
 
 		/// <summary>Composes the plug-in through MEF as the host does, then calls Initialize and Load.</summary>
-		protected CurseClient.Plugins.NorsaRex.VoicePlugin Start(bool keepRecords = false)
+		protected VoicePlugin Start(bool keepRecords = false)
 		{
-			CompositionContainer container = new CompositionContainer(new AssemblyCatalog(typeof(CurseClient.Plugins.NorsaRex.VoicePlugin).Assembly));
+			CompositionContainer container = new CompositionContainer(new AssemblyCatalog(typeof(VoicePlugin).Assembly));
 			IRadiumPlugin plugin = container.GetExportedValues<IRadiumPlugin>().Single();
 			plugin.Initialize();
 			plugin.Load();
@@ -66,7 +66,7 @@ namespace VoicePlugin.Tests
 			{
 				Clear();
 			}
-			return (CurseClient.Plugins.NorsaRex.VoicePlugin)plugin;
+			return (VoicePlugin)plugin;
 		}
 
 		protected void Clear()

@@ -2,16 +2,17 @@ using System.Linq;
 using Curse.Radium.Overlay.GameCommands;
 using Curse.Radium.Overlay.Hooking;
 using Curse.Radium.Voice.Audio;
+using CurseClient.Plugins.NorsaRex;
 using Xunit;
 
-namespace VoicePlugin.Tests
+namespace VoicePluginTests
 {
 	public class StartTests : HostTest
 	{
 		[Fact]
 		public void Start_RegistersTheLinkProtocolAndBothLinkCommands()
 		{
-			CurseClient.Plugins.NorsaRex.VoicePlugin plugin = Start(keepRecords: true);
+			VoicePlugin plugin = Start(keepRecords: true);
 
 			Assert.True(plugin.IsInitialized);
 			Assert.True(plugin.IsLoaded);
