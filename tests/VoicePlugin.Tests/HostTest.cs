@@ -15,6 +15,7 @@ using Curse.Radium;
 using Curse.Radium.Desktop;
 using Curse.Radium.Overlay;
 using Curse.Radium.Overlay.GameCommands;
+using Curse.Radium.Overlay.Hooking;
 using Curse.Radium.Overlay.Networking;
 using Curse.Radium.Plugins;
 using Curse.Radium.Voice;
@@ -69,6 +70,30 @@ namespace VoicePluginTests
 			return (VoicePlugin)plugin;
 		}
 
+		protected static void Watch(int gameId)
+		{
+			BaseSingleton<ProcessManager>.Instance.Watching.Add(new ProcessEventArgs { Config = new ProcessConfig { GameID = gameId } });
+		}
+
+		protected static void Game(int gameId, GameCommand command)
+		{
+			GameCommandEventArgs<GameCommand>.Receive(new GameCommandEventArgs<GameCommand> { GameID = gameId, Command = command });
+		}
+
+		protected static VoiceUser Connect(int id, string name)
+		{
+			VoiceUser user = new VoiceUser { ID = id, DisplayName = name };
+			Voice.Connect(user);
+			return user;
+		}
+
+		/// <summary>The overlay reports an auto-match for the game and the user accepts it.</summary>
+		protected static void JoinAutoMatch(int gameId, long hash)
+		{
+			Service.ReceiveAutoMatch(1, new AutoMatchArgs { Hash = hash, GameID = gameId, PlayerCount = 2 });
+			Service.ReceiveAutoMatchUserResponse(1, hash, AutoMatchResponseChoice.Accept);
+		}
+
 		protected void Clear()
 		{
 			Overlay.Clear();
@@ -82,7 +107,7 @@ namespace VoicePluginTests
 		{
 			Type[] closedGenerics =
 			{
-				typeof(BaseSingleton<VoiceManager>), typeof(BaseSingleton<PluginManager>), typeof(BaseSingleton<Curse.Radium.Overlay.Hooking.ProcessManager>),
+				typeof(BaseSingleton<VoiceManager>), typeof(BaseSingleton<PluginManager>), typeof(BaseSingleton<ProcessManager>),
 				typeof(BaseSingleton<GameBehaviorManager>), typeof(BaseSingleton<Curse.Radium.Desktop.InputManager>),
 				typeof(BaseSingleton<Curse.Radium.Settings.VoiceSettings>), typeof(GameCommandEventArgs<GameCommand>)
 			};
