@@ -142,15 +142,12 @@ namespace Curse.Radium.Collections
 	/// <summary>A change of one item's property, reported through the collection.</summary>
 	public class ItemPropertyChangedEventArgs : NotifyCollectionChangedEventArgs
 	{
-		public ItemPropertyChangedEventArgs(object sender, string propertyName) : base(NotifyCollectionChangedAction.Reset)
+		public ItemPropertyChangedEventArgs(object sender) : base(NotifyCollectionChangedAction.Reset)
 		{
 			Sender = sender;
-			PropertyName = propertyName;
 		}
 
 		public object Sender { get; }
-
-		public string PropertyName { get; }
 	}
 
 	/// <summary>An observable collection that also reports its items' property changes.</summary>
@@ -210,7 +207,7 @@ namespace Curse.Radium.Collections
 
 		private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			OnCollectionChanged(new ItemPropertyChangedEventArgs(sender, e.PropertyName));
+			OnCollectionChanged(new ItemPropertyChangedEventArgs(sender));
 		}
 	}
 }

@@ -55,13 +55,10 @@ namespace Curse.Radium.Voice
 
 	public class UserDisconnectedEventArgs : EventArgs
 	{
-		public UserDisconnectedEventArgs(VoiceUser user, VoiceDisconnectReason reason)
+		public UserDisconnectedEventArgs(VoiceDisconnectReason reason)
 		{
-			User = user;
 			Reason = reason;
 		}
-
-		public VoiceUser User { get; }
 
 		public VoiceDisconnectReason Reason { get; }
 	}
@@ -253,7 +250,7 @@ namespace Curse.Radium.Voice
 				return;
 			}
 			Users.Remove(user);
-			UserDisconnected?.Invoke(this, new UserDisconnectedEventArgs(user, VoiceDisconnectReason.Left));
+			UserDisconnected?.Invoke(this, new UserDisconnectedEventArgs(VoiceDisconnectReason.Left));
 		}
 
 		public void ReportJoinStatus(VoiceManagerStatus status)
