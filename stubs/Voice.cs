@@ -114,8 +114,6 @@ namespace Curse.Radium.Voice
 
 	public class VoiceManager : BaseSingleton<VoiceManager>
 	{
-		private string inviteUrl;
-
 		public event EventHandler<VoiceStatusEventArgs> JoinSessionStatusUpdate;
 
 		public event EventHandler<CEventArgs<VoiceManagerState>> Disconnected;
@@ -150,7 +148,7 @@ namespace Curse.Radium.Voice
 
 		public bool LastDisconnectWasUnexpected { get; private set; }
 
-		public string InviteUrl => inviteUrl;
+		public string InviteUrl { get; private set; }
 
 		public int PeriodicTaskRuns { get; private set; }
 
@@ -210,7 +208,7 @@ namespace Curse.Radium.Voice
 		/// <summary>announce: false changes the URL quietly; true or null raises PropertyChanged.</summary>
 		public void SetInviteUrl(string url, bool? announce)
 		{
-			inviteUrl = url;
+			InviteUrl = url;
 			if (announce != false)
 			{
 				// The plug-in reads this property's name through the hidden-string table, key 1076.
