@@ -424,6 +424,8 @@ namespace CurseClient.Plugins.NorsaRex
 				BaseSingleton<VoiceManager>.Instance.Disconnected -= VoicePlugin.OnVoiceDisconnected;
 				BaseSingleton<VoiceManager>.Instance.Connected -= VoicePlugin.OnVoiceConnected;
 				((BaseClass)BaseSingleton<VoiceManager>.Instance).PropertyChanged -= VoicePlugin.OnVoiceManagerPropertyChanged;
+				BaseSingleton<VoiceManager>.Instance.OnMuteSpeaker -= this.OnMuteSpeaker;
+				BaseSingleton<VoiceManager>.Instance.OnMuteUser -= this.OnMuteUser;
 				BaseSingleton<VoiceManager>.Instance.UserDisconnected -= VoicePlugin.OnUserDisconnected;
 				BaseSingleton<VoiceManager>.Instance.OnUserThreshold -= this.OnUserThreshold;
 				BaseSingleton<VoiceManager>.Instance.Users.CollectionChanged -= VoicePlugin.OnUsersCollectionChanged;

@@ -45,14 +45,18 @@ namespace VoicePluginTests
 		}
 
 		[Fact]
-		public void Load_TwiceAttachesTheHandlersOnce()
+		public void Load_TwiceOrAfterAReloadAttachesTheHandlersOnce()
 		{
 			VoicePlugin plugin = Start();
 
 			plugin.Load();
 			Voice.RequestMuteSpeaker();
-
 			Assert.True(Voice.PlaybackMuted);
+			plugin.IsLoaded = false;
+			plugin.Load();
+			Voice.RequestMuteSpeaker();
+
+			Assert.False(Voice.PlaybackMuted);
 		}
 	}
 }
