@@ -16,7 +16,6 @@ using System.ComponentModel.Composition;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 using App.Bootstrap;
 using Curse.Common;
@@ -56,7 +55,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// </summary>
 			public bool IsBusy
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get
 				{
 					return BaseSingleton<VoiceManager>.Instance.IsConnected;
@@ -67,7 +65,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Asks the PluginManager to open its settings view at the voice settings entry,
 			/// passing no further argument.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static void ShowOptions()
 			{
 				BaseSingleton<PluginManager>.Instance.ShowSettings(L.Settings_Voice, null);
@@ -75,12 +72,10 @@ namespace CurseClient.Plugins.NorsaRex
 
 			public bool IsInitialized
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get
 				{
 					return this.isInitialized;
 				}
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				set
 				{
 					this.isInitialized = value;
@@ -92,7 +87,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// only if every step before it completed. A failure is logged, and the flag stays
 			/// false.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void Initialize()
 			{
 				try
@@ -135,7 +129,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Raises the main window and asks Laguna.Voice to try joining the call named by the
 			/// URL. The boolean option is not read.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnProtocolCommand(string url, bool option)
 			{
 				try
@@ -155,12 +148,10 @@ namespace CurseClient.Plugins.NorsaRex
 
 			public bool IsLoaded
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get
 				{
 					return this.isLoaded;
 				}
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				set
 				{
 					this.isLoaded = value;
@@ -171,7 +162,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Returns early on a repeat call, which keeps event handlers from being attached
 			/// twice.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void Load()
 			{
 				if (this.IsLoaded)
@@ -194,7 +184,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Leaves the voice session on every application update, whether or not a call is
 			/// active. The warning is logged only when a call was actually connected.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnApplicationUpdate(object sender, EventArgs e)
 			{
 				try
@@ -216,7 +205,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// display order, and then game state, automatch, disconnect and group frame. The last
 			/// four run only while at least one watched process belongs to the command's GameID.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnGameCommandReceived(object sender, GameCommandEventArgs<GameCommand> e)
 			{
 				try
@@ -321,7 +309,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// handlers that method removes a second time. The overlay service handlers are
 			/// attached only when a Service exists at the time of the call.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void SubscribeEvents()
 			{
 				this.UnsubscribeEvents();
@@ -349,7 +336,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// is 1, reads its first binding and sends that binding's native input string to the
 			/// overlay. If the keybind or the binding is missing, nothing is sent.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnUserThreshold(object sender, CEventArgs<bool> e)
 			{
 				if (e.Value)
@@ -370,7 +356,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Value is the affected user and Value2 is the user-choice flag, which is passed
 			/// straight to ProcessMuted.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnMuteUser(object sender, CEventArgs<VoiceUser, bool> e)
 			{
 				try
@@ -383,7 +368,6 @@ namespace CurseClient.Plugins.NorsaRex
 				}
 			}
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void OnUserDisconnected(object sender, UserDisconnectedEventArgs e)
 			{
 				try
@@ -400,7 +384,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Any speaker-mute request from VoiceManager flips playback mute through the same path
 			/// the overlay toggle uses.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnMuteSpeaker(object sender, EventArgs e)
 			{
 				try
@@ -417,7 +400,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Mirrors SubscribeEvents, so any handler added there must be removed here with the
 			/// same static or instance target, or repeated subscription will stack handlers.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void UnsubscribeEvents()
 			{
 				BaseSingleton<VoiceManager>.Instance.JoinSessionStatusUpdate -= VoicePlugin.OnJoinSessionStatusUpdate;
@@ -443,7 +425,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Reacts to one property name only. It sends the current InviteUrl to the overlay, and
 			/// a null URL is sent as an empty string.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void OnVoiceManagerPropertyChanged(object sender, PropertyChangedEventArgs e)
 			{
 				if (e.PropertyName == eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1076))
@@ -456,7 +437,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Sends a disconnect event with no payload, game 0 and client 0, whatever state the
 			/// event reports.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void OnVoiceDisconnected(object sender, CEventArgs<VoiceManagerState> e)
 			{
 				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1156), 0, 0);
@@ -467,7 +447,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// the previous disconnect was not unexpected, so a reconnect after an unexpected drop
 			/// keeps sound muted.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void OnVoiceConnected(object sender, EventArgs e)
 			{
 				VoicePlugin.SendVoiceState(0);
@@ -489,7 +468,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// then a playback-muted event if sound is muted, and then the full user list. Replies
 			/// to one overlay query pass that client's ID; connection handling passes 0.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void SendVoiceState(int clientId)
 			{
 				VoiceUser currentUser = BaseSingleton<VoiceManager>.Instance.CurrentUser;
@@ -510,7 +488,6 @@ namespace CurseClient.Plugins.NorsaRex
 				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1304), array, 0, clientId);
 			}
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void OnJoinSessionStatusUpdate(object sender, VoiceStatusEventArgs e)
 			{
 				VoicePlugin.SendJoinStatus(e.Status);
@@ -519,7 +496,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// <summary>
 			/// The status is sent as its enum name rather than as a number.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void SendJoinStatus(VoiceManagerStatus status)
 			{
 				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1360), status.ToString(), 0, 0);
@@ -529,7 +505,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// The body is handed to TaskEx.TryRun, and nothing is sent unless VoiceManager's State
 			/// is Connected when the body runs.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static void OnUsersCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 			{
 				TaskEx.TryRun(delegate
@@ -586,7 +561,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// string event. Otherwise it is broadcast. In both cases a null URL becomes an empty
 			/// string.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnOverlayClientConnected(object sender, OverlayClientEventArgs e)
 			{
 				if (e.Client != null)
@@ -603,7 +577,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// either case logs the command and argument as a warning. Exceptions are logged with
 			/// the same details.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnOverlayCommand(int clientId, string command, string argument)
 			{
 				try
@@ -759,7 +732,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// or if the user ID is not found in the current user list, and both cases log a
 			/// warning.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnOverlayUserCommand(int clientId, string command, int userId, string argument)
 			{
 				try
@@ -820,7 +792,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Returns whether ClipboardUtility reported a successful copy of the current
 			/// InviteUrl.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static bool CopyInviteUrl()
 			{
 				return ClipboardUtility.Copy(BaseSingleton<VoiceManager>.Instance.InviteUrl);
@@ -831,7 +802,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// the player count is applied and the session is processed as Matched for the
 			/// requesting client.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnAutoMatch(int clientId, AutoMatchArgs e)
 			{
 				Automatch automatch = Automatch.Lookup(e.Hash, e.GameID);
@@ -844,7 +814,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// cancels. Decline and any other value do nothing. Failures are logged rather than
 			/// thrown back to the overlay service.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void OnAutoMatchUserResponse(int clientId, long hash, AutoMatchResponseChoice choice)
 			{
 				try
@@ -871,7 +840,6 @@ namespace CurseClient.Plugins.NorsaRex
 				}
 			}
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void DoPeriodicTasks()
 			{
 				BaseSingleton<VoiceManager>.Instance.DoPeriodicTasks();
@@ -880,7 +848,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// <summary>
 			/// Toggles only when playback is muted, so it can unmute but never mute.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static void UnMuteSound()
 			{
 				if (BaseSingleton<VoiceManager>.Instance.PlaybackMuted)
@@ -896,7 +863,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// and then ProcessMuted mutes the mic. It does not call back here, because the user is
 			/// now muted.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static void ToggleMuteSound()
 			{
 				BaseSingleton<VoiceManager>.Instance.PlaybackMuted = !BaseSingleton<VoiceManager>.Instance.PlaybackMuted;
@@ -930,7 +896,6 @@ namespace CurseClient.Plugins.NorsaRex
 
 			public static bool LastDisconnectWasUnexpected
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get
 				{
 					return BaseSingleton<VoiceManager>.Instance.LastDisconnectWasUnexpected;
@@ -943,7 +908,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// UnMuteSound. Only a true userChoice records the new state in mutedByUser. Failures
 			/// are logged as warnings.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static void ProcessMuted(VoiceUser user, bool userChoice = false)
 			{
 				try
@@ -971,7 +935,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Copies the user's fields at the moment of the call into a new overlay event record.
 			/// Later changes to the user are not reflected in it.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static VoiceUserEventData CreateUserEventData(VoiceUser user)
 			{
 				return new VoiceUserEventData
@@ -991,7 +954,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Each disposal has its own try block, so AudioManager is disposed even when
 			/// VoiceManager disposal throws. VoiceManager always goes first.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void Dispose()
 			{
 				try
@@ -1016,7 +978,6 @@ namespace CurseClient.Plugins.NorsaRex
 			/// Bootstraps the application as soon as MEF builds the plugin, before any of
 			/// Initialize, Load or the other members run.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public VoicePlugin()
 			{
 				AppBootstrapper.Initialize();
