@@ -57,7 +57,7 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				get
 				{
-					return BaseSingleton<VoiceManager>.Instance.IsConnected;
+					return VoiceManager.Instance.IsConnected;
 				}
 			}
 
@@ -67,7 +67,7 @@ namespace CurseClient.Plugins.NorsaRex
 			/// </summary>
 			public static void ShowOptions()
 			{
-				BaseSingleton<PluginManager>.Instance.ShowSettings(L.Settings_Voice, null);
+				PluginManager.Instance.ShowSettings(L.Settings_Voice, null);
 			}
 
 			public bool IsInitialized
@@ -95,7 +95,7 @@ namespace CurseClient.Plugins.NorsaRex
 					// such a link starts this executable.
 					ProtocolHandler.Register(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(230), RadiumApp.ApplicationTitle, Assembly.GetEntryAssembly().Location, null);
 					Logger.Debug(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(254), null);
-					((BaseSettings<VoiceSettings>)BaseSettings<VoiceSettings>.Instance).Reload();
+					VoiceSettings.Instance.Reload();
 					// Kept in its own try block so that a failure while reading or adjusting the
 					// audio level is logged but does not stop the command registrations below.
 					try
@@ -168,10 +168,10 @@ namespace CurseClient.Plugins.NorsaRex
 				{
 					return;
 				}
-				BaseSingleton<VoiceManager>.Instance.Initialize();
+				VoiceManager.Instance.Initialize();
 				// ApplicationUpdate is attached only here, behind the IsLoaded guard, so exactly
 				// one handler is registered.
-				BaseSingleton<PluginManager>.Instance.ApplicationUpdate += this.OnApplicationUpdate;
+				PluginManager.Instance.ApplicationUpdate += this.OnApplicationUpdate;
 				this.SubscribeEvents();
 				this.IsLoaded = true;
 				// The Received handler is attached before ProcessQueue runs, so anything that call
@@ -188,11 +188,11 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				try
 				{
-					if (BaseSingleton<VoiceManager>.Instance.IsConnected)
+					if (VoiceManager.Instance.IsConnected)
 					{
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(412), null);
 					}
-					BaseSingleton<VoiceManager>.Instance.Leave(VoiceManagerState.MuteUnexpectedDisconnect);
+					VoiceManager.Instance.Leave(VoiceManagerState.MuteUnexpectedDisconnect);
 				}
 				catch (Exception e2)
 				{
@@ -214,12 +214,12 @@ namespace CurseClient.Plugins.NorsaRex
 						// The player is stored on the instance, so later automatch commands that
 						// carry no player still get a name and avatar.
 						this.player = e.Command.Player;
-						BaseSingleton<GameBehaviorManager>.Instance[e.GameID].SetPlayer(this.player);
+						GameBehaviorManager.Instance[e.GameID].SetPlayer(this.player);
 						// The voice client's user profile is refreshed only when a call is
 						// connected for this same game and a client object exists.
-						if (BaseSingleton<VoiceManager>.Instance.IsConnected && BaseSingleton<VoiceManager>.Instance.GameID == e.GameID && BaseSingleton<VoiceManager>.Instance.Client != null)
+						if (VoiceManager.Instance.IsConnected && VoiceManager.Instance.GameID == e.GameID && VoiceManager.Instance.Client != null)
 						{
-							BaseSingleton<VoiceManager>.Instance.Client.UpdateUser(null, this.player.AvatarURL, this.player.DisplayName, null);
+							VoiceManager.Instance.Client.UpdateUser(null, this.player.AvatarURL, this.player.DisplayName, null);
 						}
 					}
 					if (e.Command.DisplayOrder != null && e.Command.DisplayOrder.Length != 0)
@@ -228,7 +228,7 @@ namespace CurseClient.Plugins.NorsaRex
 					}
 					// Collects every watched process whose config matches the game. If none match,
 					// the command is logged with a warning and nothing after this point runs.
-					List<ProcessEventArgs> list = BaseSingleton<ProcessManager>.Instance.Watching.Where((ProcessEventArgs p) => p.Config.GameID == e.GameID).ToList<ProcessEventArgs>();
+					List<ProcessEventArgs> list = ProcessManager.Instance.Watching.Where((ProcessEventArgs p) => p.Config.GameID == e.GameID).ToList<ProcessEventArgs>();
 					if (!list.Any<ProcessEventArgs>())
 					{
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(578), e);
@@ -276,20 +276,20 @@ namespace CurseClient.Plugins.NorsaRex
 						{
 							Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(884), new
 							{
-								BaseSingleton<VoiceManager>.Instance.SessionType,
-								BaseSingleton<VoiceManager>.Instance.GameID,
-								BaseSingleton<VoiceManager>.Instance.AutoMatchSessionID
+								VoiceManager.Instance.SessionType,
+								VoiceManager.Instance.GameID,
+								VoiceManager.Instance.AutoMatchSessionID
 							});
 							// Hangs up only an automatch call for this game, and only when the
 							// command names no session or names a different one. For example, if
 							// the current session ID is 42 and the command hashes to 42, the call
 							// stays up. If it hashes to 7, the invite URL is cleared, the overlay
 							// is notified and the call ends.
-							if (BaseSingleton<VoiceManager>.Instance.IsAutoMatchForGame(e.GameID) && (e.Command.Automatch == null || BaseSingleton<VoiceManager>.Instance.AutoMatchSessionID != num))
+							if (VoiceManager.Instance.IsAutoMatchForGame(e.GameID) && (e.Command.Automatch == null || VoiceManager.Instance.AutoMatchSessionID != num))
 							{
-								BaseSingleton<VoiceManager>.Instance.SetInviteUrl(null, null);
+								VoiceManager.Instance.SetInviteUrl(null, null);
 								OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(928), e.GameID, 0);
-								BaseSingleton<VoiceManager>.Instance.Hangup(false);
+								VoiceManager.Instance.Hangup(false);
 							}
 						}
 						if (e.Command.GroupFrame != null)
@@ -312,15 +312,15 @@ namespace CurseClient.Plugins.NorsaRex
 			private void SubscribeEvents()
 			{
 				this.UnsubscribeEvents();
-				BaseSingleton<VoiceManager>.Instance.JoinSessionStatusUpdate += VoicePlugin.OnJoinSessionStatusUpdate;
-				BaseSingleton<VoiceManager>.Instance.Disconnected += VoicePlugin.OnVoiceDisconnected;
-				BaseSingleton<VoiceManager>.Instance.Connected += VoicePlugin.OnVoiceConnected;
-				((BaseClass)BaseSingleton<VoiceManager>.Instance).PropertyChanged += VoicePlugin.OnVoiceManagerPropertyChanged;
-				BaseSingleton<VoiceManager>.Instance.OnMuteSpeaker += this.OnMuteSpeaker;
-				BaseSingleton<VoiceManager>.Instance.OnMuteUser += this.OnMuteUser;
-				BaseSingleton<VoiceManager>.Instance.UserDisconnected += VoicePlugin.OnUserDisconnected;
-				BaseSingleton<VoiceManager>.Instance.OnUserThreshold += this.OnUserThreshold;
-				BaseSingleton<VoiceManager>.Instance.Users.CollectionChanged += VoicePlugin.OnUsersCollectionChanged;
+				VoiceManager.Instance.JoinSessionStatusUpdate += VoicePlugin.OnJoinSessionStatusUpdate;
+				VoiceManager.Instance.Disconnected += VoicePlugin.OnVoiceDisconnected;
+				VoiceManager.Instance.Connected += VoicePlugin.OnVoiceConnected;
+				VoiceManager.Instance.PropertyChanged += VoicePlugin.OnVoiceManagerPropertyChanged;
+				VoiceManager.Instance.OnMuteSpeaker += this.OnMuteSpeaker;
+				VoiceManager.Instance.OnMuteUser += this.OnMuteUser;
+				VoiceManager.Instance.UserDisconnected += VoicePlugin.OnUserDisconnected;
+				VoiceManager.Instance.OnUserThreshold += this.OnUserThreshold;
+				VoiceManager.Instance.Users.CollectionChanged += VoicePlugin.OnUsersCollectionChanged;
 				if (OverlayManager.Instance.Service != null)
 				{
 					OverlayManager.Instance.Service.OnConnect += this.OnOverlayClientConnected;
@@ -340,7 +340,7 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				if (e.Value)
 				{
-					LagunaKeybind lagunaKeybind = BaseSingleton<InputManager>.Instance.ActiveKeybinds.FirstOrDefault((LagunaKeybind k) => k.KeybindID == 1);
+					LagunaKeybind lagunaKeybind = InputManager.Instance.ActiveKeybinds.FirstOrDefault((LagunaKeybind k) => k.KeybindID == 1);
 					if (lagunaKeybind != null)
 					{
 						LagunaInputEventConfig lagunaInputEventConfig = lagunaKeybind.Binding.FirstOrDefault<LagunaInputEventConfig>();
@@ -402,15 +402,15 @@ namespace CurseClient.Plugins.NorsaRex
 			/// </summary>
 			private void UnsubscribeEvents()
 			{
-				BaseSingleton<VoiceManager>.Instance.JoinSessionStatusUpdate -= VoicePlugin.OnJoinSessionStatusUpdate;
-				BaseSingleton<VoiceManager>.Instance.Disconnected -= VoicePlugin.OnVoiceDisconnected;
-				BaseSingleton<VoiceManager>.Instance.Connected -= VoicePlugin.OnVoiceConnected;
-				((BaseClass)BaseSingleton<VoiceManager>.Instance).PropertyChanged -= VoicePlugin.OnVoiceManagerPropertyChanged;
-				BaseSingleton<VoiceManager>.Instance.OnMuteSpeaker -= this.OnMuteSpeaker;
-				BaseSingleton<VoiceManager>.Instance.OnMuteUser -= this.OnMuteUser;
-				BaseSingleton<VoiceManager>.Instance.UserDisconnected -= VoicePlugin.OnUserDisconnected;
-				BaseSingleton<VoiceManager>.Instance.OnUserThreshold -= this.OnUserThreshold;
-				BaseSingleton<VoiceManager>.Instance.Users.CollectionChanged -= VoicePlugin.OnUsersCollectionChanged;
+				VoiceManager.Instance.JoinSessionStatusUpdate -= VoicePlugin.OnJoinSessionStatusUpdate;
+				VoiceManager.Instance.Disconnected -= VoicePlugin.OnVoiceDisconnected;
+				VoiceManager.Instance.Connected -= VoicePlugin.OnVoiceConnected;
+				VoiceManager.Instance.PropertyChanged -= VoicePlugin.OnVoiceManagerPropertyChanged;
+				VoiceManager.Instance.OnMuteSpeaker -= this.OnMuteSpeaker;
+				VoiceManager.Instance.OnMuteUser -= this.OnMuteUser;
+				VoiceManager.Instance.UserDisconnected -= VoicePlugin.OnUserDisconnected;
+				VoiceManager.Instance.OnUserThreshold -= this.OnUserThreshold;
+				VoiceManager.Instance.Users.CollectionChanged -= VoicePlugin.OnUsersCollectionChanged;
 				if (OverlayManager.Instance.Service != null)
 				{
 					OverlayManager.Instance.Service.OnConnect -= this.OnOverlayClientConnected;
@@ -429,7 +429,7 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				if (e.PropertyName == eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1076))
 				{
-					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1098), BaseSingleton<VoiceManager>.Instance.InviteUrl ?? "", 0, 0);
+					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1098), VoiceManager.Instance.InviteUrl ?? "", 0, 0);
 				}
 			}
 
@@ -470,20 +470,20 @@ namespace CurseClient.Plugins.NorsaRex
 			/// </summary>
 			private static void SendVoiceState(int clientId)
 			{
-				VoiceUser currentUser = BaseSingleton<VoiceManager>.Instance.CurrentUser;
+				VoiceUser currentUser = VoiceManager.Instance.CurrentUser;
 				if (currentUser == null)
 				{
 					return;
 				}
 				VoiceUserEventData eventData = VoicePlugin.CreateUserEventData(currentUser);
 				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1206), eventData, 0, clientId);
-				if (BaseSingleton<VoiceManager>.Instance.PlaybackMuted)
+				if (VoiceManager.Instance.PlaybackMuted)
 				{
 					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1250), 0, 0);
 				}
 				// Each user is copied into a new event record, so the array is a snapshot of the
 				// list at this moment.
-				VoiceUserEventData[] array = (from a in BaseSingleton<VoiceManager>.Instance.Users
+				VoiceUserEventData[] array = (from a in VoiceManager.Instance.Users
 				select VoicePlugin.CreateUserEventData(a)).ToArray<VoiceUserEventData>();
 				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1304), array, 0, clientId);
 			}
@@ -509,7 +509,7 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				TaskEx.TryRun(delegate
 				{
-					if (BaseSingleton<VoiceManager>.Instance.State != VoiceManagerState.Connected)
+					if (VoiceManager.Instance.State != VoiceManagerState.Connected)
 					{
 						return;
 					}
@@ -527,7 +527,7 @@ namespace CurseClient.Plugins.NorsaRex
 					// list. An empty list sends nothing.
 					if (e.Action == NotifyCollectionChangedAction.Reset || (e.OldItems == null && e.NewItems == null))
 					{
-						VoiceUserEventData[] array = (from a in BaseSingleton<VoiceManager>.Instance.Users
+						VoiceUserEventData[] array = (from a in VoiceManager.Instance.Users
 						select VoicePlugin.CreateUserEventData(a)).ToArray<VoiceUserEventData>();
 						if (array.Length != 0)
 						{
@@ -565,10 +565,10 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				if (e.Client != null)
 				{
-					e.Client.TriggerStringEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1098), BaseSingleton<VoiceManager>.Instance.InviteUrl ?? "");
+					e.Client.TriggerStringEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1098), VoiceManager.Instance.InviteUrl ?? "");
 					return;
 				}
-				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1098), BaseSingleton<VoiceManager>.Instance.InviteUrl ?? "", 0, 0);
+				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1098), VoiceManager.Instance.InviteUrl ?? "", 0, 0);
 			}
 
 			/// <summary>
@@ -586,7 +586,7 @@ namespace CurseClient.Plugins.NorsaRex
 					{
 						// A state query gets the full voice state when connected, or a disconnect
 						// event otherwise, and both are sent to the client that asked.
-						if (BaseSingleton<VoiceManager>.Instance.IsConnected)
+						if (VoiceManager.Instance.IsConnected)
 						{
 							VoicePlugin.SendVoiceState(clientId);
 						}
@@ -617,7 +617,7 @@ namespace CurseClient.Plugins.NorsaRex
 					}
 					else if (command == eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1566))
 					{
-						string url = BaseSingleton<VoiceManager>.Instance.GetUrlFromClipboard();
+						string url = VoiceManager.Instance.GetUrlFromClipboard();
 						Logger.Debug(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(2510) + url, null);
 						// An empty clipboard or one with no URL does nothing. A URL found there is
 						// first sent back to the overlay and then used to attempt a join.
@@ -638,17 +638,17 @@ namespace CurseClient.Plugins.NorsaRex
 						Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(2760), null);
 						// Rejoins using the current InviteUrl, which is passed as is even when it
 						// is null.
-						Laguna.Voice.RaiseTryJoinCall(BaseSingleton<VoiceManager>.Instance.InviteUrl);
+						Laguna.Voice.RaiseTryJoinCall(VoiceManager.Instance.InviteUrl);
 					}
 					else if (command == eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1724))
 					{
-						BaseSingleton<VoiceManager>.Instance.Hangup(false);
+						VoiceManager.Instance.Hangup(false);
 					}
 					else if (command == eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1824))
 					{
 						// The copy is attempted only when an invite URL exists, and the overlay is
 						// told whether the clipboard copy succeeded.
-						if (BaseSingleton<VoiceManager>.Instance.InviteUrl != null)
+						if (VoiceManager.Instance.InviteUrl != null)
 						{
 							bool copied = VoicePlugin.CopyInviteUrl();
 							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(2854), copied, 0, 0);
@@ -698,11 +698,11 @@ namespace CurseClient.Plugins.NorsaRex
 					{
 						// The same voice-event handler serves two command names, which differ only
 						// in the boolean passed.
-						BaseSingleton<VoiceManager>.Instance.HandleVoiceEvent(argument, true);
+						VoiceManager.Instance.HandleVoiceEvent(argument, true);
 					}
 					else if (command == eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(2144))
 					{
-						BaseSingleton<VoiceManager>.Instance.HandleVoiceEvent(argument, false);
+						VoiceManager.Instance.HandleVoiceEvent(argument, false);
 					}
 					else
 					{
@@ -736,12 +736,12 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				try
 				{
-					if (!BaseSingleton<VoiceManager>.Instance.IsConnected)
+					if (!VoiceManager.Instance.IsConnected)
 					{
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3180), null);
 						return;
 					}
-					VoiceUser voiceUser = BaseSingleton<VoiceManager>.Instance.Users.Find((VoiceUser u) => u.ID == userId);
+					VoiceUser voiceUser = VoiceManager.Instance.Users.Find((VoiceUser u) => u.ID == userId);
 					if (voiceUser == null)
 					{
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3210) + userId, null);
@@ -751,7 +751,7 @@ namespace CurseClient.Plugins.NorsaRex
 					// records it. A mute on anyone else passes false.
 					if (command == eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3246))
 					{
-						if (BaseSingleton<VoiceManager>.Instance.CurrentUser != null && BaseSingleton<VoiceManager>.Instance.CurrentUser.ID == voiceUser.ID)
+						if (VoiceManager.Instance.CurrentUser != null && VoiceManager.Instance.CurrentUser.ID == voiceUser.ID)
 						{
 							Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3340), null);
 							VoicePlugin.ProcessMuted(voiceUser, true);
@@ -794,7 +794,7 @@ namespace CurseClient.Plugins.NorsaRex
 			/// </summary>
 			public static bool CopyInviteUrl()
 			{
-				return ClipboardUtility.Copy(BaseSingleton<VoiceManager>.Instance.InviteUrl);
+				return ClipboardUtility.Copy(VoiceManager.Instance.InviteUrl);
 			}
 
 			/// <summary>
@@ -842,7 +842,7 @@ namespace CurseClient.Plugins.NorsaRex
 
 			public void DoPeriodicTasks()
 			{
-				BaseSingleton<VoiceManager>.Instance.DoPeriodicTasks();
+				VoiceManager.Instance.DoPeriodicTasks();
 			}
 
 			/// <summary>
@@ -850,7 +850,7 @@ namespace CurseClient.Plugins.NorsaRex
 			/// </summary>
 			public static void UnMuteSound()
 			{
-				if (BaseSingleton<VoiceManager>.Instance.PlaybackMuted)
+				if (VoiceManager.Instance.PlaybackMuted)
 				{
 					VoicePlugin.ToggleMuteSound();
 				}
@@ -865,40 +865,40 @@ namespace CurseClient.Plugins.NorsaRex
 			/// </summary>
 			public static void ToggleMuteSound()
 			{
-				BaseSingleton<VoiceManager>.Instance.PlaybackMuted = !BaseSingleton<VoiceManager>.Instance.PlaybackMuted;
-				Laguna.Voice.RaiseToggleMuteSound(BaseSingleton<VoiceManager>.Instance.PlaybackMuted);
+				VoiceManager.Instance.PlaybackMuted = !VoiceManager.Instance.PlaybackMuted;
+				Laguna.Voice.RaiseToggleMuteSound(VoiceManager.Instance.PlaybackMuted);
 				// Without a current user there is no mic state to align, so only the playback flag
 				// and its announcement change.
-				if (BaseSingleton<VoiceManager>.Instance.CurrentUser == null)
+				if (VoiceManager.Instance.CurrentUser == null)
 				{
 					return;
 				}
-				if (BaseSingleton<VoiceManager>.Instance.PlaybackMuted)
+				if (VoiceManager.Instance.PlaybackMuted)
 				{
-					if (!BaseSingleton<VoiceManager>.Instance.CurrentUser.IsMuted)
+					if (!VoiceManager.Instance.CurrentUser.IsMuted)
 					{
 						Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3690), null);
-						VoicePlugin.ProcessMuted(BaseSingleton<VoiceManager>.Instance.CurrentUser, false);
+						VoicePlugin.ProcessMuted(VoiceManager.Instance.CurrentUser, false);
 					}
 					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1250), 0, 0);
 				}
 				else
 				{
-					if (BaseSingleton<VoiceManager>.Instance.CurrentUser.IsMuted)
+					if (VoiceManager.Instance.CurrentUser.IsMuted)
 					{
 						Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3816), null);
-						VoicePlugin.ProcessMuted(BaseSingleton<VoiceManager>.Instance.CurrentUser, false);
+						VoicePlugin.ProcessMuted(VoiceManager.Instance.CurrentUser, false);
 					}
 					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3922), 0, 0);
 				}
-				Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3978) + BaseSingleton<VoiceManager>.Instance.PlaybackMuted.ToString(), null);
+				Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3978) + VoiceManager.Instance.PlaybackMuted.ToString(), null);
 			}
 
 			public static bool LastDisconnectWasUnexpected
 			{
 				get
 				{
-					return BaseSingleton<VoiceManager>.Instance.LastDisconnectWasUnexpected;
+					return VoiceManager.Instance.LastDisconnectWasUnexpected;
 				}
 			}
 
@@ -913,7 +913,7 @@ namespace CurseClient.Plugins.NorsaRex
 				try
 				{
 					user.IsMuted = !user.IsMuted;
-					if (BaseSingleton<VoiceManager>.Instance.CurrentUser == user && !user.IsMuted)
+					if (VoiceManager.Instance.CurrentUser == user && !user.IsMuted)
 					{
 						VoicePlugin.UnMuteSound();
 					}
@@ -958,7 +958,7 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				try
 				{
-					BaseSingleton<VoiceManager>.Instance.Dispose();
+					VoiceManager.Instance.Dispose();
 				}
 				catch (Exception e)
 				{

@@ -1,5 +1,4 @@
 using System.Linq;
-using Curse.Common.Base;
 using Curse.Hashing;
 using Curse.Radium.Overlay;
 using Curse.Radium.Overlay.GameCommands;
@@ -25,9 +24,9 @@ namespace VoicePluginTests
 
 			Game(7, new GameCommand { Player = player, DisplayOrder = order, GameState = GameStates.Playing, GroupFrame = frame });
 
-			Assert.Same(player, BaseSingleton<GameBehaviorManager>.Instance[7].Player);
+			Assert.Same(player, GameBehaviorManager.Instance[7].Player);
 			Assert.Equal(("Ann#7", "http://avatar.test/7.png"), (Voice.CurrentUser.DisplayName, Voice.CurrentUser.AvatarUrl));
-			Assert.Equal(GameStates.Playing, BaseSingleton<ProcessManager>.Instance.Watching[0].GameState);
+			Assert.Equal(GameStates.Playing, ProcessManager.Instance.Watching[0].GameState);
 			Assert.Equal(new[] { ("528", (object)order), ("784", "Playing"), ("984", frame) }, Overlay.Where(e => e.GameID == 7).Select(e => (e.Name, e.Data)));
 		}
 
@@ -50,10 +49,10 @@ namespace VoicePluginTests
 			});
 
 			Assert.Equal("Ann", ann.DisplayName);
-			Assert.Equal("Ann#8", BaseSingleton<GameBehaviorManager>.Instance[8].Player.DisplayName);
+			Assert.Equal("Ann#8", GameBehaviorManager.Instance[8].Player.DisplayName);
 			Assert.Equal(new[] { "528" }, Names);
 			Assert.Equal(new[] { "578" }, Warnings);
-			Assert.Equal(GameStates.Invalid, BaseSingleton<ProcessManager>.Instance.Watching[0].GameState);
+			Assert.Equal(GameStates.Invalid, ProcessManager.Instance.Watching[0].GameState);
 			Assert.True(Voice.IsConnected);
 		}
 

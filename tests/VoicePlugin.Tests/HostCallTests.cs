@@ -1,5 +1,4 @@
 using System.Linq;
-using Curse.Common.Base;
 using Curse.Radium;
 using Curse.Radium.Plugins;
 using Curse.Radium.Voice.Audio;
@@ -25,12 +24,12 @@ namespace VoicePluginTests
 		public void ApplicationUpdate_LeavesTheCallAndWarnsOnlyWhenConnected()
 		{
 			Start();
-			BaseSingleton<PluginManager>.Instance.NotifyApplicationUpdate();
+			PluginManager.Instance.NotifyApplicationUpdate();
 			Assert.Empty(Warnings);
 			Connect(1, "Ann");
 			Clear();
 
-			BaseSingleton<PluginManager>.Instance.NotifyApplicationUpdate();
+			PluginManager.Instance.NotifyApplicationUpdate();
 
 			Assert.Equal(new[] { "412" }, Warnings);
 			Assert.False(Voice.IsConnected);

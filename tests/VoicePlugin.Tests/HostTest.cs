@@ -43,12 +43,12 @@ namespace VoicePluginTests
 			Logger.Logged += Logs.Add;
 			Laguna.Raised += (name, arguments) => Raises.Add((name, arguments));
 			OverlayClient.StringEventTriggered += (client, name, text) => ClientEvents.Add((client.ID, name, text));
-			BaseSingleton<PluginManager>.Instance.SettingsShown += (entry, argument) => Settings.Add(entry);
+			PluginManager.Instance.SettingsShown += (entry, argument) => Settings.Add(entry);
 			ProtocolHandler.Registered += (scheme, title, path, arguments) => Protocols.Add(scheme);
 			CommandProcessor.Registered += Commands.Add;
 		}
 
-		protected static VoiceManager Voice => BaseSingleton<VoiceManager>.Instance;
+		protected static VoiceManager Voice => VoiceManager.Instance;
 
 		protected static OverlayService Service => OverlayManager.Instance.Service;
 
@@ -72,7 +72,7 @@ namespace VoicePluginTests
 
 		protected static void Watch(int gameId)
 		{
-			BaseSingleton<ProcessManager>.Instance.Watching.Add(new ProcessEventArgs { Config = new ProcessConfig { GameID = gameId } });
+			ProcessManager.Instance.Watching.Add(new ProcessEventArgs { Config = new ProcessConfig { GameID = gameId } });
 		}
 
 		protected static void Game(int gameId, GameCommand command)

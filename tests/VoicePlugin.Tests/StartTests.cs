@@ -1,4 +1,3 @@
-using Curse.Common.Base;
 using Curse.Radium.Overlay.GameCommands;
 using Curse.Radium.Overlay.Hooking;
 using Curse.Radium.Plugins;
@@ -28,7 +27,7 @@ namespace VoicePluginTests
 			(string name, object[] arguments) = Assert.Single(Raises);
 			Assert.Equal("Voice.RaiseVoiceActivationLevelUpdated", name);
 			Assert.Equal(new object[] { 0.03f, false }, arguments);
-			Assert.Equal(GameStates.Playing, BaseSingleton<ProcessManager>.Instance.Watching[0].GameState);
+			Assert.Equal(GameStates.Playing, ProcessManager.Instance.Watching[0].GameState);
 			Connect(1, "Ann");
 			Assert.Contains("1206", Names);
 		}

@@ -1,4 +1,3 @@
-using Curse.Common.Base;
 using Curse.Radium.Desktop;
 using Curse.Radium.Desktop.Models.Keybind;
 using Curse.Radium.Voice;
@@ -16,7 +15,7 @@ namespace VoicePluginTests
 			{
 				keybind.Binding.Add(new LagunaInputEventConfig { NativeInputString = input });
 			}
-			BaseSingleton<InputManager>.Instance.ActiveKeybinds.Add(keybind);
+			InputManager.Instance.ActiveKeybinds.Add(keybind);
 		}
 
 		[Fact]
@@ -83,7 +82,7 @@ namespace VoicePluginTests
 			Voice.ReportThreshold(true);
 			Bind(1);
 			Voice.ReportThreshold(true);
-			BaseSingleton<InputManager>.Instance.ActiveKeybinds[1].Binding.Add(new LagunaInputEventConfig { NativeInputString = "F5" });
+			InputManager.Instance.ActiveKeybinds[1].Binding.Add(new LagunaInputEventConfig { NativeInputString = "F5" });
 
 			Voice.ReportThreshold(false);
 
