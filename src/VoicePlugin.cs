@@ -115,8 +115,8 @@ namespace CurseClient.Plugins.NorsaRex
 					}
 					// Two command names are registered, and both are routed to the same
 					// OnProtocolCommand handler.
-					CommandProcessor.Register(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(316), new Action<string, bool>(OnProtocolCommand), false);
-					CommandProcessor.Register(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(330), new Action<string, bool>(OnProtocolCommand), false);
+					CommandProcessor.Register(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(316), OnProtocolCommand, false);
+					CommandProcessor.Register(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(330), OnProtocolCommand, false);
 					this.IsInitialized = true;
 				}
 				catch (Exception e2)
@@ -228,8 +228,8 @@ namespace CurseClient.Plugins.NorsaRex
 					}
 					// Collects every watched process whose config matches the game. If none match,
 					// the command is logged with a warning and nothing after this point runs.
-					List<ProcessEventArgs> list = ProcessManager.Instance.Watching.Where((ProcessEventArgs p) => p.Config.GameID == e.GameID).ToList<ProcessEventArgs>();
-					if (!list.Any<ProcessEventArgs>())
+					List<ProcessEventArgs> watchedProcesses = ProcessManager.Instance.Watching.Where(p => p.Config.GameID == e.GameID).ToList();
+					if (!watchedProcesses.Any())
 					{
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(578), e);
 					}
@@ -239,19 +239,19 @@ namespace CurseClient.Plugins.NorsaRex
 						// process and then sent to the overlay as the enum's name.
 						if (e.Command.GameState != GameStates.Invalid)
 						{
-							foreach (ProcessEventArgs processEventArgs in list)
+							foreach (ProcessEventArgs process in watchedProcesses)
 							{
-								processEventArgs.GameState = e.Command.GameState;
+								process.GameState = e.Command.GameState;
 							}
 							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(784), e.Command.GameState.ToString(), e.GameID, 0);
 						}
 						// The hash stays 0 when the command has no automatch data. The disconnect
 						// check below does not compare it in that case, because a null Automatch
 						// already satisfies its condition.
-						long num = 0L;
+						long sessionHash = 0L;
 						if (e.Command.Automatch != null)
 						{
-							AutomatchData automatch = e.Command.Automatch;
+							AutomatchData automatchData = e.Command.Automatch;
 							Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(820), new
 							{
 								GameID = e.GameID,
@@ -260,17 +260,17 @@ namespace CurseClient.Plugins.NorsaRex
 							// The session ID string is reduced to a 64-bit MurmurHash2 value. That
 							// value is the key used to look up the Automatch for this game, and to
 							// compare against VoiceManager's AutoMatchSessionID.
-							num = MurmurHash2.ComputeHash(automatch.SessionID, false);
-							Automatch automatch2 = Automatch.Lookup(num, e.GameID);
-							automatch2.PlayerCount = automatch.PlayerCount;
+							sessionHash = MurmurHash2.ComputeHash(automatchData.SessionID, false);
+							Automatch automatch = Automatch.Lookup(sessionHash, e.GameID);
+							automatch.PlayerCount = automatchData.PlayerCount;
 							if (this.player != null)
 							{
-								automatch2.Name = this.player.DisplayName;
-								automatch2.Avatar = this.player.AvatarURL;
+								automatch.Name = this.player.DisplayName;
+								automatch.Avatar = this.player.AvatarURL;
 							}
 							// Processing uses the game state reported with this command and client
 							// ID 0, because no overlay client made this request.
-							automatch2.Process(e.Command.GameState, 0);
+							automatch.Process(e.Command.GameState, 0);
 						}
 						if (e.Command.ShouldDisconnect)
 						{
@@ -285,7 +285,7 @@ namespace CurseClient.Plugins.NorsaRex
 							// the current session ID is 42 and the command hashes to 42, the call
 							// stays up. If it hashes to 7, the invite URL is cleared, the overlay
 							// is notified and the call ends.
-							if (VoiceManager.Instance.IsAutoMatchForGame(e.GameID) && (e.Command.Automatch == null || VoiceManager.Instance.AutoMatchSessionID != num))
+							if (VoiceManager.Instance.IsAutoMatchForGame(e.GameID) && (e.Command.Automatch == null || VoiceManager.Instance.AutoMatchSessionID != sessionHash))
 							{
 								VoiceManager.Instance.SetInviteUrl(null, null);
 								OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(928), e.GameID, 0);
@@ -340,13 +340,13 @@ namespace CurseClient.Plugins.NorsaRex
 			{
 				if (e.Value)
 				{
-					LagunaKeybind lagunaKeybind = InputManager.Instance.ActiveKeybinds.FirstOrDefault((LagunaKeybind k) => k.KeybindID == 1);
-					if (lagunaKeybind != null)
+					LagunaKeybind keybind = InputManager.Instance.ActiveKeybinds.FirstOrDefault(k => k.KeybindID == 1);
+					if (keybind != null)
 					{
-						LagunaInputEventConfig lagunaInputEventConfig = lagunaKeybind.Binding.FirstOrDefault<LagunaInputEventConfig>();
-						if (lagunaInputEventConfig != null)
+						LagunaInputEventConfig binding = keybind.Binding.FirstOrDefault();
+						if (binding != null)
 						{
-							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1030), lagunaInputEventConfig.NativeInputString, 0, 0);
+							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1030), binding.NativeInputString, 0, 0);
 						}
 					}
 				}
@@ -475,17 +475,15 @@ namespace CurseClient.Plugins.NorsaRex
 				{
 					return;
 				}
-				VoiceUserEventData eventData = VoicePlugin.CreateUserEventData(currentUser);
-				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1206), eventData, 0, clientId);
+				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1206), VoicePlugin.CreateUserEventData(currentUser), 0, clientId);
 				if (VoiceManager.Instance.PlaybackMuted)
 				{
 					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1250), 0, 0);
 				}
 				// Each user is copied into a new event record, so the array is a snapshot of the
 				// list at this moment.
-				VoiceUserEventData[] array = (from a in VoiceManager.Instance.Users
-				select VoicePlugin.CreateUserEventData(a)).ToArray<VoiceUserEventData>();
-				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1304), array, 0, clientId);
+				VoiceUserEventData[] users = VoiceManager.Instance.Users.Select(VoicePlugin.CreateUserEventData).ToArray();
+				OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1304), users, 0, clientId);
 			}
 
 			private static void OnJoinSessionStatusUpdate(object sender, VoiceStatusEventArgs e)
@@ -519,19 +517,17 @@ namespace CurseClient.Plugins.NorsaRex
 					ItemPropertyChangedEventArgs itemPropertyChangedEventArgs = e as ItemPropertyChangedEventArgs;
 					if (itemPropertyChangedEventArgs != null)
 					{
-						VoiceUserEventData changedUserData = VoicePlugin.CreateUserEventData((VoiceUser)itemPropertyChangedEventArgs.Sender);
-						OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4032), changedUserData, 0, 0);
+						OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4032), VoicePlugin.CreateUserEventData((VoiceUser)itemPropertyChangedEventArgs.Sender), 0, 0);
 						return;
 					}
 					// A Reset, or an event with neither old nor new items, resends the whole user
 					// list. An empty list sends nothing.
 					if (e.Action == NotifyCollectionChangedAction.Reset || (e.OldItems == null && e.NewItems == null))
 					{
-						VoiceUserEventData[] array = (from a in VoiceManager.Instance.Users
-						select VoicePlugin.CreateUserEventData(a)).ToArray<VoiceUserEventData>();
-						if (array.Length != 0)
+						VoiceUserEventData[] users = VoiceManager.Instance.Users.Select(VoicePlugin.CreateUserEventData).ToArray();
+						if (users.Length != 0)
 						{
-							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1304), array, 0, 0);
+							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(1304), users, 0, 0);
 						}
 						return;
 					}
@@ -541,16 +537,14 @@ namespace CurseClient.Plugins.NorsaRex
 					{
 						foreach (VoiceUser oldUser in e.OldItems.Cast<VoiceUser>())
 						{
-							VoiceUserEventData oldUserData = VoicePlugin.CreateUserEventData(oldUser);
-							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4292), oldUserData, 0, 0);
+							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4292), VoicePlugin.CreateUserEventData(oldUser), 0, 0);
 						}
 					}
 					if (e.NewItems != null && e.NewItems.Count > 0)
 					{
 						foreach (VoiceUser newUser in e.NewItems.Cast<VoiceUser>())
 						{
-							VoiceUserEventData newUserData = VoicePlugin.CreateUserEventData(newUser);
-							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4334), newUserData, 0, 0);
+							OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4334), VoicePlugin.CreateUserEventData(newUser), 0, 0);
 						}
 					}
 				}, null, null);
@@ -741,7 +735,7 @@ namespace CurseClient.Plugins.NorsaRex
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3180), null);
 						return;
 					}
-					VoiceUser voiceUser = VoiceManager.Instance.Users.Find((VoiceUser u) => u.ID == userId);
+					VoiceUser voiceUser = VoiceManager.Instance.Users.Find(u => u.ID == userId);
 					if (voiceUser == null)
 					{
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3210) + userId, null);
@@ -922,8 +916,7 @@ namespace CurseClient.Plugins.NorsaRex
 					{
 						VoicePlugin.mutedByUser = user.IsMuted;
 					}
-					VoiceUserEventData eventData = VoicePlugin.CreateUserEventData(user);
-					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4032), eventData, 0, 0);
+					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4032), VoicePlugin.CreateUserEventData(user), 0, 0);
 				}
 				catch (Exception e)
 				{
