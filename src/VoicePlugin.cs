@@ -109,9 +109,9 @@ namespace CurseClient.Plugins.NorsaRex
 							Laguna.Voice.RaiseVoiceActivationLevelUpdated(0.03f, false);
 						}
 					}
-					catch (Exception e)
+					catch (Exception ex)
 					{
-						Logger.Error(e, null);
+						Logger.Error(ex, null);
 					}
 					// Two command names are registered, and both are routed to the same
 					// OnProtocolCommand handler.
@@ -119,9 +119,9 @@ namespace CurseClient.Plugins.NorsaRex
 					CommandProcessor.Register(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(330), OnProtocolCommand, false);
 					this.IsInitialized = true;
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -140,9 +140,9 @@ namespace CurseClient.Plugins.NorsaRex
 					Logger.Info(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(342), null);
 					Laguna.Voice.RaiseTryJoinCall(url);
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -194,9 +194,9 @@ namespace CurseClient.Plugins.NorsaRex
 					}
 					VoiceManager.Instance.Leave(VoiceManagerState.MuteUnexpectedDisconnect);
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -298,9 +298,9 @@ namespace CurseClient.Plugins.NorsaRex
 						}
 					}
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -362,9 +362,9 @@ namespace CurseClient.Plugins.NorsaRex
 				{
 					VoicePlugin.ProcessMuted(e.Value, e.Value2);
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -374,9 +374,9 @@ namespace CurseClient.Plugins.NorsaRex
 				{
 					VoiceDisconnectReason reason = e.Reason;
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -390,9 +390,9 @@ namespace CurseClient.Plugins.NorsaRex
 				{
 					VoicePlugin.ToggleMuteSound();
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -457,9 +457,9 @@ namespace CurseClient.Plugins.NorsaRex
 						VoicePlugin.UnMuteSound();
 					}
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, null);
+					Logger.Error(ex, null);
 				}
 			}
 
@@ -715,9 +715,9 @@ namespace CurseClient.Plugins.NorsaRex
 						Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3062) + command + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + argument, null);
 					}
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3122) + command + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + argument);
+					Logger.Error(ex, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3122) + command + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + argument);
 				}
 			}
 
@@ -776,9 +776,9 @@ namespace CurseClient.Plugins.NorsaRex
 					}
 					Logger.Warn(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3464) + command + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + userId + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + argument, null);
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3522) + command + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + userId + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + argument);
+					Logger.Error(ex, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3522) + command + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + userId + eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3112) + argument);
 				}
 			}
 
@@ -828,9 +828,9 @@ namespace CurseClient.Plugins.NorsaRex
 						break;
 					}
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3588), null);
+					Logger.Error(ex, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(3588), null);
 				}
 			}
 
@@ -918,9 +918,9 @@ namespace CurseClient.Plugins.NorsaRex
 					}
 					OverlayManager.Instance.TriggerEvent(eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4032), VoicePlugin.CreateUserEventData(user), 0, 0);
 				}
-				catch (Exception e)
+				catch (Exception ex)
 				{
-					Logger.Warn(e, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4080));
+					Logger.Warn(ex, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4080));
 				}
 			}
 
@@ -953,17 +953,17 @@ namespace CurseClient.Plugins.NorsaRex
 				{
 					VoiceManager.Instance.Dispose();
 				}
-				catch (Exception e)
+				catch (Exception ex)
 				{
-					Logger.Error(e, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4124));
+					Logger.Error(ex, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4124));
 				}
 				try
 				{
 					AudioManager.Instance.Dispose();
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
-					Logger.Error(e2, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4208));
+					Logger.Error(ex, eXGTslohqH2AHDGWLn.D0rdBR3VMUbr42XTvK.mmrHv9810(4208));
 				}
 			}
 
