@@ -19,7 +19,6 @@ using System.Reflection;
 
 using App.Bootstrap;
 using Curse.Common;
-using Curse.Common.Base;
 using Curse.Common.Extensions;
 using Curse.Hashing;
 using Curse.Logging;
