@@ -54,9 +54,9 @@ namespace Example
 				{
 					Run(plugin, line.Trim());
 				}
-				catch (Exception e)
+				catch (Exception ex)
 				{
-					Console.WriteLine("error: " + line.Trim() + ": " + e.Message);
+					Console.WriteLine("error: " + line.Trim() + ": " + ex.Message);
 				}
 				plugin.DoPeriodicTasks();
 			}

@@ -85,9 +85,9 @@ namespace Curse.Common.Extensions
 			{
 				action();
 			}
-			catch (Exception e)
+			catch (Exception ex)
 			{
-				Logger.Error(e, errorMessage, data);
+				Logger.Error(ex, errorMessage, data);
 			}
 		}
 	}
